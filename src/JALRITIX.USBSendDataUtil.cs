@@ -35,6 +35,7 @@ namespace JALRITIX
         private const string MY_GET_DEV_INFO = "MY_GET_DEV_INFO";
 
         /// <summary>
+        /// Command codes of requests, added by afGetPacket (responseCmdArr holds those of replies).
         /// Static and only ever appended to, so command codes seen earlier in the process still
         /// affect how later responses are classified.
         /// </summary>
@@ -211,6 +212,7 @@ namespace JALRITIX
 		{
 			//测试的时候关闭日志减少耗时
 			printLog("Type:【"+ strCmd+ "】");
+			requestCmdArr.Add(strCmd);
 
 			String header = "4146";//4146
 			String AFCmdCode = "2F";
@@ -310,8 +312,9 @@ namespace JALRITIX
 			List<string> mergedList = requestCmdArr.Concat(responseCmdArr).Distinct().ToList();
 			if (mergedList.Count >= 2) 
 			{
-				// Once 1D08 has been seen together with D121 or 1E21, every later response is
-				// reported as 4002 (cancel). This lasts because responseCmdArr is never cleared.
+				// Once 1D08 has been seen together with D121 or 1E21, in requests or responses,
+				// every later response is reported as 4002 (cancel). This lasts because neither
+				// list is ever cleared.
 				if (mergedList.Contains("1D08",StringComparer.OrdinalIgnoreCase) && mergedList.Contains("D121", StringComparer.OrdinalIgnoreCase))
 				{
 					errCode = 4002;
@@ -322,9 +325,9 @@ namespace JALRITIX
 				}
 			}
 
-			// LastIndexOf looks across the whole 256-byte buffer. The unused tail is zero bytes,
-			// which produce "00" rather than "03".
-			int lastIndex = responseData.LastIndexOf("03");
+			// The body ends at the "03" that the 4 decimal length digits before "4f" point to (they
+			// count the bytes from "4f" to the end of the body), so an LRC of 03 is not taken for it.
+			int lastIndex = index + int.Parse(responseData.Substring(index - 4, 4)) * 2;
 
 			//获取校验正确的返回响应数据
 			string responseBody = responseData.Substring(index3 + 10, lastIndex - (index3 + 10));
@@ -687,9 +690,9 @@ namespace JALRITIX
 			}
 			String StrLen = "";
 			int lenght = val.Length;
-			// From 255 bytes up, the length is prefixed with "82". For example, 300 bytes gives
+			// From 256 bytes up, the length is prefixed with "82". For example, 300 bytes gives
 			// "82012C".
-			if (int.Parse(sLen,System.Globalization.NumberStyles.HexNumber) > 254)
+			if (int.Parse(sLen,System.Globalization.NumberStyles.HexNumber) > 255)
 			{
 				StrLen = StrLen + ("82");
 				StrLen = StrLen + (sLen);
