@@ -723,10 +723,9 @@ namespace JALRITIX
 			string transmitDataInfo = JsonConvert.SerializeObject(TransmitData(HexStringToByteArray(cmdp)));
 			Response rsp = JsonConvert.DeserializeObject<Response>(transmitDataInfo);
 			Dictionary<string, string> responseBodyHash = new Dictionary<string, string>();
-			// ParseTLV runs before the status check, on whatever Data the response held.
-			List<TLVObject> tagMapData = TLVParser.ParseTLV(rsp.Data);
 			if ((rsp.ErrCode).ToString() == "3030")
 			{
+				List<TLVObject> tagMapData = TLVParser.ParseTLV(rsp.Data);
 				responseBodyHash["errCode"] = rsp.ErrCode.ToString();
 				foreach (TLVObject ux in tagMapData)
 				{
@@ -864,12 +863,11 @@ namespace JALRITIX
 			Response rsp = JsonConvert.DeserializeObject<Response>(responseBody);
 			Dictionary<string, string> responseBodyHash2 = new Dictionary<string, string>();
 
-			List<TLVObject> tagMapData = TLVParser.ParseTLV(rsp.Data);
-
 			String authResponse = "";
 
 			if ((rsp.ErrCode).ToString() == "3030")
 			{
+				List<TLVObject> tagMapData = TLVParser.ParseTLV(rsp.Data);
 				responseBodyHash2["errCode"] = rsp.ErrCode.ToString();
 				foreach (TLVObject ux in tagMapData)
 				{
@@ -1323,11 +1321,11 @@ namespace JALRITIX
 			String cmdp = formatCmdPackage(afGetPacket(cmdCode, cmdData_));
 			String transMitHex = JsonConvert.SerializeObject(TransmitData(HexStringToByteArray(cmdp)));
 			Response rsp = JsonConvert.DeserializeObject<Response>(transMitHex);
-			List<TLVObject> tagMapData = ParseTLV(rsp.Data);
 			Dictionary<string, string> responseBodyHash2 = new Dictionary<string, string>();
 
 			if ((rsp.ErrCode).ToString() == "3030") 
 			{
+				List<TLVObject> tagMapData = ParseTLV(rsp.Data);
 				foreach (TLVObject ux in tagMapData)
 				{
 					if (ux.Tag == "01")
@@ -1627,10 +1625,10 @@ namespace JALRITIX
 			Response rsp = JsonConvert.DeserializeObject<Response>(transMitHex);
 			Dictionary<string, string> returnMap = new Dictionary<string, string>();
 
-			List<TLVObject> tagMapData = ParseTLV(rsp.Data);
 			Dictionary<string, string> errMap = new Dictionary<string, string>();
 			errMap["errCode"] = rsp.ErrCode;
 			if ((rsp.ErrCode).ToString() == "3030"){
+				List<TLVObject> tagMapData = ParseTLV(rsp.Data);
 				foreach (TLVObject ux in tagMapData)
 				{
 					if (ux.Tag == "01")
@@ -1993,11 +1991,11 @@ namespace JALRITIX
 			Response rsp = JsonConvert.DeserializeObject<Response>(transMitHex);
 			Dictionary<string, string> returnMap = new Dictionary<string, string>();
 
-			List<TLVObject> tagMapData = ParseTLV(rsp.Data);
 			Dictionary<string, string> errMap = new Dictionary<string, string>();
 			errMap["errCode"] = rsp.ErrCode;
 			if ((rsp.ErrCode).ToString() == "3030")
 			{
+				List<TLVObject> tagMapData = ParseTLV(rsp.Data);
 
 				foreach (TLVObject ux in tagMapData)
 				{
@@ -2600,9 +2598,9 @@ namespace JALRITIX
 			string transmitDataInfo = JsonConvert.SerializeObject(TransmitData(HexStringToByteArray(cmdp)));
 			Response rsp = JsonConvert.DeserializeObject<Response>(transmitDataInfo);
 			Dictionary<string, string> responseBodyHash = new Dictionary<string, string>();
-			List<TLVObject> tagMapData = TLVParser.ParseTLV(rsp.Data);
 			if ((rsp.ErrCode).ToString() == "3030")
 			{
+				List<TLVObject> tagMapData = TLVParser.ParseTLV(rsp.Data);
 				responseBodyHash["errCode"] = rsp.ErrCode.ToString();
 				foreach (TLVObject ux in tagMapData)
 				{

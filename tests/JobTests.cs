@@ -39,14 +39,14 @@ namespace JALRITIX.Tests
 		public void Reader()
 		{
 			USBSendDataUtil util = new USBSendDataUtil();
-			JObject notConnected = J(util.afGetDateTime());
+			JObject notConnected = J(util.afGetDevicesInfo());
 			Assert.Equal("3036", (String)notConnected["errCode"]);
 			Assert.Equal("Not connected to a reader", (String)notConnected["errmsg"]);
 
 			Assert.True(util.ConnectToReader());
 			Assert.Equal("3030", (String)J(util.afGetDateTime())["errCode"]);
 			util.DisconnectFromReader();
-			Assert.Equal("3036", (String)J(util.afGetDateTime())["errCode"]);
+			Assert.Equal("3036", (String)J(util.afGetDevicesInfo())["errCode"]);
 		}
 
 		[Fact]
