@@ -35,9 +35,8 @@ namespace JALRITIX
         private const string MY_GET_DEV_INFO = "MY_GET_DEV_INFO";
 
         /// <summary>
-        /// Command codes of requests, added by afGetPacket (responseCmdArr holds those of replies).
-        /// Static and only ever appended to, so command codes seen earlier in the process still
-        /// affect how later responses are classified.
+        /// The command code of the current request, set by afGetPacket (responseCmdArr holds that
+        /// of the current reply), so a code seen in an earlier exchange does not classify a later one.
         /// </summary>
         private static List<string> requestCmdArr = new List<string>();
         private static List<string> responseCmdArr = new List<string>();
@@ -212,6 +211,7 @@ namespace JALRITIX
 		{
 			//测试的时候关闭日志减少耗时
 			printLog("Type:【"+ strCmd+ "】");
+			requestCmdArr.Clear();
 			requestCmdArr.Add(strCmd);
 
 			String header = "4146";//4146
@@ -302,6 +302,7 @@ namespace JALRITIX
 			int index = responseData.IndexOf("4f");
 			// Gets the first four bytes after the response status code
 			string stringAfter4f = responseData.Substring(index + 2, 4);
+			responseCmdArr.Clear();
 			responseCmdArr.Add(stringAfter4f);
 			// Response status code
 			int index3 = responseData.IndexOf(stringAfter4f);
@@ -312,9 +313,7 @@ namespace JALRITIX
 			List<string> mergedList = requestCmdArr.Concat(responseCmdArr).Distinct().ToList();
 			if (mergedList.Count >= 2) 
 			{
-				// Once 1D08 has been seen together with D121 or 1E21, in requests or responses,
-				// every later response is reported as 4002 (cancel). This lasts because neither
-				// list is ever cleared.
+				// A 1D08 in the same exchange as D121 or 1E21 is reported as 4002 (cancel).
 				if (mergedList.Contains("1D08",StringComparer.OrdinalIgnoreCase) && mergedList.Contains("D121", StringComparer.OrdinalIgnoreCase))
 				{
 					errCode = 4002;
@@ -1640,7 +1639,7 @@ namespace JALRITIX
 						foreach (TLVObject item in cardInfo)
 						{
 							// Any DF57 ends the call with an error map, whichever value it holds.
-							if ((item.Tag) == "DF57")
+							if ((item.Tag) == "df57")
 							{
 								string val=item.Val;
 								if(!((val).Equals("9000")||(val).Equals("9099")||(val).Equals("0000")))
@@ -2005,7 +2004,7 @@ namespace JALRITIX
 						returnMap = ConvertToUpperDictWithLinq(ConvertListToDict(cardInfo));
 						foreach (TLVObject item in cardInfo)
 						{
-							if ((item.Tag) == "DF57")
+							if ((item.Tag) == "df57")
 							{
 								string val=item.Val;
 								if(!((val).Equals("9000")||(val).Equals("9099")||(val).Equals("0000")))
@@ -2368,9 +2367,9 @@ namespace JALRITIX
 			String pwdConfigHex = string.Join("", configArray).ToUpper();
 			String cmdCode = "1E21";
 
-			// Card type "1" sends 01 and anything else 00. Only trade type 2 sends the stored
+			// Card type "01" sends 01 and anything else 00. Only trade type 2 sends the stored
 			// amount, others send zeros.
-			string cardTypeTag_1 = transParam.cardType == "1" ? $"01" : $"00";
+			string cardTypeTag_1 = transParam.cardType == "01" ? $"01" : $"00";
 			string tradeTypeTag_2 = transParam.tradeType == "2" ? "00" : "01";
 			string moneyTag_9F02_03 = transParam.tradeType == "2" ? transParam.money : "000000000000";
 

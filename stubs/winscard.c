@@ -44,6 +44,7 @@ static struct { key k; unsigned char ksn[10]; } slot[16];
 static record aid[16], ca[16];
 static int aid_count, ca_count;
 static unsigned int counter;
+static int card_type;
 
 static int hex(const char *s, unsigned char *o)
 {
@@ -269,12 +270,22 @@ static int store_record(record *list, int *count, const unsigned char *v, int n)
 static int card_data(buf *o, const unsigned char *d, int n)
 {
 	buf out = {0};
-	const unsigned char *request, *v, *first_aid = NULL;
-	unsigned char b[16], cryptogram[8];
+	const unsigned char *request, *v;
+	unsigned char b[16], cryptogram[8], card_aid[7];
 	key card = {8, {0}};
-	int request_len, l, amount_len = 0, aid_len = 0;
+	int request_len, l, amount_len = 0, found = !aid_count;
 	int tags[] = {0x9A, 0x9F02, 0x9F03, 0x9C};
 	request = get(d, n, 0x01, &request_len);
+	hex(CARD_AID, card_aid);
+	for (int i = 0; i < aid_count; i++)
+		if ((v = record_aid(&aid[i], &l)) && l == 7 && memcmp(v, card_aid, 7) == 0)
+			found = 1;
+	/* None of the loaded AIDs is the card's: the card has no application to select. */
+	if (!found) {
+		put_hex(&out, 0xDF57, "6A82");
+		put(o, 0x01, out.b, out.n);
+		return OK;
+	}
 	put_hex(&out, 0x57, CARD_TRACK2);
 	put_hex(&out, 0x5A, CARD_PAN);
 	put_hex(&out, 0x5F24, CARD_EXPIRY_DATE);
@@ -300,12 +311,7 @@ static int card_data(buf *o, const unsigned char *d, int n)
 	put(&out, 0x9F37, b, 4);
 	put_hex(&out, 0x82, "3900");
 	put_hex(&out, 0x95, "0000000000");
-	if (aid_count)
-		first_aid = record_aid(&aid[0], &aid_len);
-	if (first_aid)
-		put(&out, 0x9F06, first_aid, aid_len);
-	else
-		put_hex(&out, 0x9F06, CARD_AID);
+	put(&out, 0x9F06, card_aid, 7);
 	put_byte(&out, 0xDF75, 0x00);
 	put(o, 0x01, out.b, out.n);
 	return OK;
@@ -462,6 +468,7 @@ static int command(int cmd, const unsigned char *d, int n, buf *o)
 		type = mask & 1 ? 1 : mask & 2 ? 2 : mask & 4 ? 3 : 0;
 		if (!type)
 			return 0x3037;
+		card_type = type;
 		put_byte(o, 0x01, type);
 		if (type == 2)
 			put_hex(o, 0x02, dec_of(d, n, 0x03) <= 10000 ? "9000" : "9099");
@@ -479,6 +486,10 @@ static int command(int cmd, const unsigned char *d, int n, buf *o)
 		put(o, 0x0B, b, 0);
 		return OK;
 	case 0x1E21:
+		/* Tag 02 tells a swiped card (01) from a chip card (00); it must be the card read. */
+		w = get(d, n, 0x02, &m);
+		if (m != 1 || (w[0] == 1) != (card_type == 1))
+			return FAILED;
 		v = get(d, n, 0x08, &l);
 		hex(CARD_PAN, b);
 		return pin_block(o, pin_key_of(v, l), b, strlen(CARD_PAN) / 2);

@@ -132,6 +132,8 @@ namespace JALRITIX.Tests
 			Assert.Equal("false", (String)magnetic["needPinResult"]);
 			Assert.Equal("4000123412341234", (String)J(cardInfo)["cardNumber"]);
 			Assert.Equal("", pinblock);
+			// A PIN asked for after a swipe is asked for a magnetic card.
+			Assert.Equal("150324cdafcdafcd", (String)J(util.afGetPinBlock(30, pinConfig, true, 1, "", "", out cardInfo))["pinBlock"]);
 
 			JObject contact = J(util.afTransPay(2, "12.50", "", 30, "2", 0, pinConfig, "", 1, "", "", out cardInfo, out pinblock));
 			Assert.Equal("9000", (String)contact["pinType"]);
@@ -149,6 +151,14 @@ namespace JALRITIX.Tests
 			Assert.Equal("true", (String)contactless["needPinResult"]);
 			Assert.Equal("150324cdafcdafcd", (String)J(pinblock)["pinBlock"]);
 			Assert.Equal("4000123412341234", (String)J(cardInfo)["cardNumber"]);
+
+			// With none of its AIDs loaded, the card reports an EMV error status (DF57).
+			util.afLoadDeviceParam(new List<String> { "019F0607A0000000041010DF0101009F09020002" });
+			util.afTransPay(2, "12.50", "", 30, "2", 0, pinConfig, "", 1, "", "", out cardInfo, out pinblock);
+			Assert.Equal("6a82", (String)J(cardInfo)["errCode"]);
+			util.afTransPay(2, "150.00", "", 30, "4", 0, pinConfig, "", 1, "", "", out cardInfo, out pinblock);
+			Assert.Equal("6a82", (String)J(cardInfo)["errCode"]);
+			util.afDeleteAllAID();
 		}
 
 		[Fact]

@@ -50,6 +50,12 @@ namespace JALRITIX.Tests
 			// The body ends where the length says, even when the LRC after the 03 is itself 03.
 			String reply = "4146" + "0013" + "4f1c01003030" + "01059f1a0200c1" + "03" + "03" + new String('0', 64);
 			Assert.Equal("01059f1a0200c1", USBSendDataUtil.ResponseUnpackingMethod(reply)["data"]);
+
+			// A 1D08 answering a D121 is a cancel, for that exchange only.
+			USBSendDataUtil.afGetPacket("D121", "");
+			Assert.Equal(1015, Unpack("1d08", "3030")["errCode"]);
+			USBSendDataUtil.afGetPacket("1C01", "");
+			Assert.Equal(3030, Unpack("1c01", "3030", "0101aa")["errCode"]);
 		}
 
 		[Fact]
