@@ -1,20 +1,12 @@
 using System;
 using System.Collections.Generic;
-using Microsoft.CSharp.RuntimeBinder;
-using Binder = Microsoft.CSharp.RuntimeBinder.Binder;
-using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.RegularExpressions;
-using System.IO;
 using Newtonsoft.Json;
-using static System.Net.Mime.MediaTypeNames;
-using System.Reflection.Emit;
 using static JALRITIX.TLVParser;
 using System.Security.Cryptography;
-using Newtonsoft.Json.Linq;
 using System.Linq;
-using System.Diagnostics.Eventing.Reader;
 
 namespace JALRITIX
 {
