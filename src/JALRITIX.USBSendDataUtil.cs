@@ -19,6 +19,7 @@ namespace JALRITIX
 	{
         private const int SCARD_S_SUCCESS = 0;
         private const int SCARD_SCOPE_USER = 0;
+        private const int SCARD_LEAVE_CARD = 0;
 
         private IntPtr hContext;
         private IntPtr hCard;
@@ -35,7 +36,7 @@ namespace JALRITIX
         private bool needPinResult;
         private int currentCardType;
         private int currentTransType;
-        private string mFormatMount;
+        private string mFormatAmount;
 
         /// <summary>
         /// Inclusive range 11..15 that every DUKPT method checks before it sends anything. An index
@@ -271,12 +272,12 @@ namespace JALRITIX
 								 .Cast<Match>()
 								 .Select(match => Convert.ToByte(match.Value, 16))
 								 .ToArray();
-			byte A = 0;
+			byte lrc = 0;
 			foreach (byte b in bytes)
 			{
-				A ^= b;
+				lrc ^= b;
 			}
-			string hexString = A.ToString("X2");
+			string hexString = lrc.ToString("X2");
 			return hexString.ToUpper();
 		}
 
@@ -297,10 +298,10 @@ namespace JALRITIX
 			responseCmdArr.Clear();
 			responseCmdArr.Add(stringAfter4f);
 			// Response status code
-			int index3 = responseData.IndexOf(stringAfter4f);
+			int cmdCodeIndex = responseData.IndexOf(stringAfter4f);
 			int errCode = 0;
 			// A non-numeric status leaves errCode at 0, which falls through to the default branch.
-			int.TryParse(responseData.Substring(index3 + 6, 4), out errCode);
+			int.TryParse(responseData.Substring(cmdCodeIndex + 6, 4), out errCode);
 			//合并请求和响应的指令，去重复，确定是否为最后一个数据
 			List<string> mergedList = requestCmdArr.Concat(responseCmdArr).Distinct().ToList();
 			if (mergedList.Count >= 2) 
@@ -321,7 +322,7 @@ namespace JALRITIX
 			int lastIndex = index + int.Parse(responseData.Substring(index - 4, 4)) * 2;
 
 			//获取校验正确的返回响应数据
-			string responseBody = responseData.Substring(index3 + 10, lastIndex - (index3 + 10));
+			string responseBody = responseData.Substring(cmdCodeIndex + 10, lastIndex - (cmdCodeIndex + 10));
 			printLog("response_body length:" + responseBody.Length / 2);
 			
 			Dictionary<string, object> responseBodyHash = new Dictionary<string, object>(){
@@ -415,7 +416,7 @@ namespace JALRITIX
 					default: // 其他错误
 						// Here errCode becomes a 4-char string taken from the response, not an
 						// int.
-						responseBodyHash["errCode"] = responseData.Substring(index3 + 12, 4);//errMsg
+						responseBodyHash["errCode"] = responseData.Substring(cmdCodeIndex + 12, 4);//errMsg
 						responseBodyHash["errMsg"] = "EMV communication abnormal";
 						break;
 				}
@@ -549,8 +550,7 @@ namespace JALRITIX
 		{
 			if (isConnected)
 			{
-				// Disposition value 0 is SCARD_LEAVE_CARD.
-				int result = SCardDisconnect(hCard, SCARD_SCOPE_USER);
+				int result = SCardDisconnect(hCard, SCARD_LEAVE_CARD);
 				if (result != SCARD_S_SUCCESS)
 				{
 					Console.WriteLine(String.Format("Error disconnecting from reader: {0}", result));
@@ -680,7 +680,7 @@ namespace JALRITIX
 				sLen = "0" + sLen;
 			}
 			String StrLen = "";
-			int lenght = val.Length;
+			int length = val.Length;
 			// From 256 bytes up, the length is prefixed with "82". For example, 300 bytes gives
 			// "82012C".
 			if (int.Parse(sLen,System.Globalization.NumberStyles.HexNumber) > 255)
@@ -688,7 +688,7 @@ namespace JALRITIX
 				StrLen = StrLen + ("82");
 				StrLen = StrLen + (sLen);
 			}
-			else if (256 <= lenght && lenght <= 510)
+			else if (256 <= length && length <= 510)
 			{
 				StrLen = StrLen + ("81");
 				StrLen = StrLen + (sLen);
@@ -769,7 +769,7 @@ namespace JALRITIX
 		//保密数据加密
 		public String afGetEncTrack(String plaintextData, int keyIndex, String iv, String mode)
 		{
-			Dictionary<string, string> responseBodyHash3 = new Dictionary<string, string>(){};
+			Dictionary<string, string> responseBodyHash = new Dictionary<string, string>(){};
 			
 			// These four modes match the DES/3DES CBC constants and require a 16-hex-char IV. Any
 			// other mode is sent with an all-zero IV.
@@ -779,9 +779,9 @@ namespace JALRITIX
 				{
 					// This parameter error uses errCode "0000" with errMsg "-9000", not the 1007
 					// used elsewhere.
-					responseBodyHash3["errCode"] = "0000";
-					responseBodyHash3["errMsg"] = "-9000";
-					return JsonConvert.SerializeObject(responseBodyHash3);
+					responseBodyHash["errCode"] = "0000";
+					responseBodyHash["errMsg"] = "-9000";
+					return JsonConvert.SerializeObject(responseBodyHash);
 				}
 			}
 			else
@@ -1145,20 +1145,20 @@ namespace JALRITIX
 			if ("" == amount || null == amount)
 			{
 				// An empty or null amount becomes Deam("00"), which is "000000000000".
-				mFormatMount = Deam("00");
+				mFormatAmount = Deam("00");
 			}
 			else
 			{
-				mFormatMount = Deam(amount);
+				mFormatAmount = Deam(amount);
 			}
 			
 
-			String cmdData3 = EncodeDGI("03", mFormatMount);
-			cashAmount = EncodeDGI("9F02", mFormatMount);
+			String cmdData3 = EncodeDGI("03", mFormatAmount);
+			cashAmount = EncodeDGI("9F02", mFormatAmount);
 			String cmdData4 = Cudti().Replace($"-", "").Replace($":", "").Substring(2, 7);
 			String cmdData5 = EncodeDGI("04", cmdData4);
 			String cmdData6 = EncodeDGI("05", "00"); //交易类型
-			// currentTransType, mFormatMount and currentCardType are kept so afGetPinBlock can
+			// currentTransType, mFormatAmount and currentCardType are kept so afGetPinBlock can
 			// resume the chip or contactless flow after PIN entry.
 			currentTransType = transType;
 			if ("" == cashBackAmount || null == cashBackAmount)
@@ -1210,7 +1210,7 @@ namespace JALRITIX
 						currentCardType = int.Parse(cardType);
 						// Must run before afGetPinBlock, which refuses to run while transParamData
 						// is null.
-						afTransParam(cardType.ToString(), transType.ToString(), mFormatMount);
+						afTransParam(cardType.ToString(), transType.ToString(), mFormatAmount);
 						
 						int cardTypeInt = int.Parse(cardType);
 						switch (cardTypeInt)
@@ -1270,7 +1270,7 @@ namespace JALRITIX
 										// card data in cardInfo and pinblock left empty.
 										if (!needPinResult) // PBOC标准交易
 										{
-											cardInfo = afdealPBOCStandTransCard(transType, mFormatMount);
+											cardInfo = afdealPBOCStandTransCard(transType, mFormatAmount);
 											return JsonConvert.SerializeObject(responseBodyHash2);
 										}
 									}
@@ -1469,7 +1469,7 @@ namespace JALRITIX
 			String string_time_first = string_time.Substring(2, 7);
 			// Takes 7 chars from the space, i.e. " HHmmss". EncodeDGI drops the space.
 			String time_ = string_time.Substring(iSplit, 7);
-			String sumMonoyPrice = "";
+			String sumMoneyPrice = "";
 			String interactSelect = "000000000000";
 			String currencyTrade = "";
 			String isShouMoney = "01";
@@ -1481,7 +1481,7 @@ namespace JALRITIX
 			String objValue = "";
 			if (4 == tradeType)
 			{
-				sumMonoyPrice = "000000000000";
+				sumMoneyPrice = "000000000000";
 				currencyTrade = "31";
 				// DF35 lists the EMV tags the device is asked to return. It is a sequence of tag
 				// names with no lengths.
@@ -1489,12 +1489,12 @@ namespace JALRITIX
 			}
 			else if (2 == tradeType)
 			{
-				sumMonoyPrice = money;
+				sumMoneyPrice = money;
 				currencyTrade = "01";
 				objValue = "9F33959F1A9A9F37829F369F269F109C9F025F2A9F039F349F27849F74DF75DF785A575F245F349F359F419F069F07429F089F09";
 			}else if (3 == tradeType)
 			{
-				sumMonoyPrice = money;
+				sumMoneyPrice = money;
 				currencyTrade = "01";
 				objValue = "9F33959F1A9A9F37829F369F269F109C9F025F2A9F039F349F27849F74DF75DF785A575F245F349F359F419F069F07429F089F09";
 			}
@@ -1516,13 +1516,13 @@ namespace JALRITIX
 				string_time_first = EncodeDGI("9A", string_time_first);
 			}
 
-			if (sumMonoyPrice == null || "" == sumMonoyPrice)
+			if (sumMoneyPrice == null || "" == sumMoneyPrice)
 			{
-				sumMonoyPrice = "";
+				sumMoneyPrice = "";
 			}
 			else
 			{
-				sumMonoyPrice = EncodeDGI("9F02", sumMonoyPrice);
+				sumMoneyPrice = EncodeDGI("9F02", sumMoneyPrice);
 			}
 
 			if (interactSelect == null || "" == interactSelect)
@@ -1605,13 +1605,13 @@ namespace JALRITIX
 			{
 				objValue = EncodeDGI("DF35", objValue);
 			}
-			String cmdDate =
-				string_time_first + time_ + sumMonoyPrice + interactSelect +
+			String cmdData =
+				string_time_first + time_ + sumMoneyPrice + interactSelect +
 				currencyTrade + isShouMoney + ke + pinEnter + shopIDEntryMode +
 				ifEntryGM + tagABCCopy + objValue;
 			// All fields are nested inside one outer tag 01.
-			cmdDate = EncodeDGI("01", cmdDate);
-			String cmdp = formatCmdPackage(afGetPacket(cmdCode, cmdDate));
+			cmdData = EncodeDGI("01", cmdData);
+			String cmdp = formatCmdPackage(afGetPacket(cmdCode, cmdData));
 			String transMitHex = JsonConvert.SerializeObject(TransmitData(HexStringToByteArray(cmdp)));
 			Response rsp = JsonConvert.DeserializeObject<Response>(transMitHex);
 			Dictionary<string, string> returnMap = new Dictionary<string, string>();
@@ -1650,7 +1650,7 @@ namespace JALRITIX
 						}
 					}
 				}
-				String no9f26 = "";
+				String sTag5F24 = "";
 				String clientInfo = "";
 				String cardNumber = GetValue(returnMap, "5A", 6);
 				if (4 == tradeType)
@@ -1678,7 +1678,7 @@ namespace JALRITIX
 					String sTag42 = GetValue(returnMap, "42");
 					String sTag9F08 = GetValue(returnMap, "9F08");
 					String sTag9F09 = GetValue(returnMap, "9F09");
-					no9f26 = GetValue(returnMap, "5F24");
+					sTag5F24 = GetValue(returnMap, "5F24");
 					// A tag missing from the reply gets value "" and is encoded as the tag
 					// followed by length "00". The field order here is the order the icData block
 					// is built in.
@@ -1732,7 +1732,7 @@ namespace JALRITIX
 					String sTag42 = GetValue(returnMap, "42");
 					String sTag9F08 = GetValue(returnMap, "9F08");
 					String sTag9F09 = GetValue(returnMap, "9F09");
-					no9f26 = GetValue(returnMap, "5F24");
+					sTag5F24 = GetValue(returnMap, "5F24");
 					clientInfo = EncodeDGI("9F33", sTag9F33)
 							 + EncodeDGI("95", sTag95)
 							 + EncodeDGI("9F1A", sTag9F1A)
@@ -1783,7 +1783,7 @@ namespace JALRITIX
 					String sTag42 = GetValue(returnMap, "42");
 					String sTag9F08 = GetValue(returnMap, "9F08");
 					String sTag9F09 = GetValue(returnMap, "9F09");
-					no9f26 = GetValue(returnMap, "5F24");
+					sTag5F24 = GetValue(returnMap, "5F24");
 					clientInfo = EncodeDGI("9F33", sTag9F33)
 							 + EncodeDGI("95", sTag95)
 							 + EncodeDGI("9F1A", sTag9F1A)
@@ -1812,7 +1812,7 @@ namespace JALRITIX
 				// The rebuilt block goes under "55" and is returned as icData. 5F24 is written
 				// back from its own lookup.
 				returnMap["55"]	= clientInfo;
-				returnMap["5F24"] = no9f26;
+				returnMap["5F24"] = sTag5F24;
 				String aid = GetValue(returnMap, "9F06");
 				errMap["aid"] = aid;
 				return dealPBOCTransTLV(returnMap);
@@ -1837,7 +1837,7 @@ namespace JALRITIX
 			int iSplit = string_time.IndexOf(" ");
 			String string_time_first = string_time.Substring(2, 7);
 			String time_ = string_time.Substring(iSplit, 7);
-			String sumMonoyPrice = "";
+			String sumMoneyPrice = "";
 			String interactSelect = "000000000000";
 			String currencyTrade = "";
 			String isShouMoney = "01";
@@ -1849,19 +1849,19 @@ namespace JALRITIX
 			String objValue = "";
 			if (4 == tradeType)
 			{
-				sumMonoyPrice = "000000000000";
+				sumMoneyPrice = "000000000000";
 				currencyTrade = "31";
 				objValue = "9F33959F1A9A9F37829F369F269F109C9F025F2A9F039F349F27849F74DF75DF785A575F245F349F359F419F069F07429F089F09";
 			}
 			else if (2 == tradeType)
 			{
-				sumMonoyPrice = money;
+				sumMoneyPrice = money;
 				currencyTrade = "01";
 				objValue = "9F33959F1A9A9F37829F369F269F109C9F025F2A9F039F349F27849F74DF75DF785A575F245F349F359F419F069F07429F089F09";
 			}
 			else if (3 == tradeType)
 			{
-				sumMonoyPrice = money;
+				sumMoneyPrice = money;
 				currencyTrade = "01";
 				objValue = "9F33959F1A9A9F37829F369F269F109C9F025F2A9F039F349F27849F74DF75DF785A575F245F349F359F419F069F07429F089F09";
 			}
@@ -1883,13 +1883,13 @@ namespace JALRITIX
 				string_time_first = EncodeDGI("9A", string_time_first);
 			}
 
-			if (sumMonoyPrice == null || "" == sumMonoyPrice)
+			if (sumMoneyPrice == null || "" == sumMoneyPrice)
 			{
-				sumMonoyPrice = "";
+				sumMoneyPrice = "";
 			}
 			else
 			{
-				sumMonoyPrice = EncodeDGI("9F02", sumMonoyPrice);
+				sumMoneyPrice = EncodeDGI("9F02", sumMoneyPrice);
 			}
 
 			if (interactSelect == null || "" == interactSelect)
@@ -1972,12 +1972,12 @@ namespace JALRITIX
 			{
 				objValue = EncodeDGI("DF35", objValue);
 			}
-			String cmdDate =
-				string_time_first + time_ + sumMonoyPrice + interactSelect +
+			String cmdData =
+				string_time_first + time_ + sumMoneyPrice + interactSelect +
 				currencyTrade + isShouMoney + ke + pinEnter + shopIDEntryMode +
 				ifEntryGM + tagABCCopy + objValue;
-			cmdDate = EncodeDGI("01", cmdDate);
-			String cmdp = formatCmdPackage(afGetPacket(cmdCode, cmdDate));
+			cmdData = EncodeDGI("01", cmdData);
+			String cmdp = formatCmdPackage(afGetPacket(cmdCode, cmdData));
 			String transMitHex = JsonConvert.SerializeObject(TransmitData(HexStringToByteArray(cmdp)));
 			Response rsp = JsonConvert.DeserializeObject<Response>(transMitHex);
 			Dictionary<string, string> returnMap = new Dictionary<string, string>();
@@ -2015,7 +2015,7 @@ namespace JALRITIX
 						}
 					}
 				}
-				String no9f26 = "";
+				String sTag5F24 = "";
 				String clientInfo = "";
 				String cardNumber = GetValue(returnMap, "5A", 6);
 
@@ -2044,7 +2044,7 @@ namespace JALRITIX
 					String sTag42 = GetValue(returnMap, "42");
 					String sTag9F08 = GetValue(returnMap, "9F08");
 					String sTag9F09 = GetValue(returnMap, "9F09");
-					no9f26 = GetValue(returnMap, "5F24");
+					sTag5F24 = GetValue(returnMap, "5F24");
 					clientInfo = EncodeDGI("9F33", sTag9F33)
 							 + EncodeDGI("95", sTag95)
 							 + EncodeDGI("9F1A", sTag9F1A)
@@ -2095,7 +2095,7 @@ namespace JALRITIX
 					String sTag42 = GetValue(returnMap, "42");
 					String sTag9F08 = GetValue(returnMap, "9F08");
 					String sTag9F09 = GetValue(returnMap, "9F09");
-					no9f26 = GetValue(returnMap, "5F24");
+					sTag5F24 = GetValue(returnMap, "5F24");
 					clientInfo = EncodeDGI("9F33", sTag9F33)
 							 + EncodeDGI("95", sTag95)
 							 + EncodeDGI("9F1A", sTag9F1A)
@@ -2146,7 +2146,7 @@ namespace JALRITIX
 					String sTag42 = GetValue(returnMap, "42");
 					String sTag9F08 = GetValue(returnMap, "9F08");
 					String sTag9F09 = GetValue(returnMap, "9F09");
-					no9f26 = GetValue(returnMap, "5F24");
+					sTag5F24 = GetValue(returnMap, "5F24");
 					clientInfo = EncodeDGI("9F33", sTag9F33)
 							 + EncodeDGI("95", sTag95)
 							 + EncodeDGI("9F1A", sTag9F1A)
@@ -2173,7 +2173,7 @@ namespace JALRITIX
 							 + "9F1E083132333435363738";
 				}
 				returnMap["55"] = clientInfo;
-				returnMap["5F24"] = no9f26;
+				returnMap["5F24"] = sTag5F24;
 				String aid = GetValue(returnMap, "9F06");
 				errMap["aid"] = aid;
 				return dealPBOCTransTLV(returnMap);
@@ -2187,10 +2187,10 @@ namespace JALRITIX
 		/// Returns null for empty, non-hex, odd-length or tag-less input. If a tag repeats, the
 		/// last value wins.
 		/// </summary>
-		private static Dictionary<string, string> tTlmp(String tlvDataArr)
+		private static Dictionary<string, string> tlvArrToMap(String tlvDataArr)
 		{
 			Console.WriteLine("******【tlvArrToMap】******");
-			if (!chs(tlvDataArr)) {
+			if (!isHexString(tlvDataArr)) {
                 return null;
             }
             if (tlvDataArr.Length % 2 != 0)
@@ -2210,7 +2210,7 @@ namespace JALRITIX
             }
             return tlvMap;
 		}
-		private static bool chs(String s)
+		private static bool isHexString(String s)
 		{
 			Regex check = new Regex("^[0-9A-Fa-f]*$");
 			return !String.IsNullOrEmpty(s) && check.IsMatch(s);
@@ -2369,7 +2369,7 @@ namespace JALRITIX
 			String timeoutTagData1 = EncodeDGI(timeoutTag_01, Convert.ToInt32(timeout).ToString("X2"));
 			String cardTypeTag_02 = EncodeDGI("02", cardTypeTag_1);
 			String tradeTypeTag_03 = EncodeDGI("03", tradeTypeTag_2);
-			String moneyTag_9F02 = EncodeDGI("04", moneyTag_9F02_03);
+			String moneyTag_04 = EncodeDGI("04", moneyTag_9F02_03);
 			String pinLenHexStr_05 = EncodeDGI("05", pinLenHexStr);
 			String pwdConfigHex_06 = EncodeDGI("06", pwdConfigHex);
 			String isD_Number_07 = EncodeDGI("07", (displayCardNumberOption) ? "01" : "00");
@@ -2380,7 +2380,7 @@ namespace JALRITIX
 				timeoutTagData1 +
 				cardTypeTag_02 +
 				tradeTypeTag_03 +
-				moneyTag_9F02 +
+				moneyTag_04 +
 				pinLenHexStr_05 +
 				pwdConfigHex_06 +
 				isD_Number_07 +
@@ -2414,11 +2414,11 @@ namespace JALRITIX
 					case 0x02: //接触式IC卡
 						if (needPinResult)
 						{
-							cardinfo = afdealPBOCStandTransCard(currentTransType, mFormatMount);
+							cardinfo = afdealPBOCStandTransCard(currentTransType, mFormatAmount);
 						}
 						break;
 					case 0x03: // 非接触式IC卡
-						cardinfo = afdealPBOCStandTrans_RFCard(currentTransType, mFormatMount);
+						cardinfo = afdealPBOCStandTrans_RFCard(currentTransType, mFormatAmount);
 						break;
 				}
 				return JsonConvert.SerializeObject(returnMap);
@@ -2490,17 +2490,17 @@ namespace JALRITIX
 			}
 			String pwdConfigHex = string.Join("", configArray).ToUpper();
 			String cmdCode = "1E29";
-			String cmdDate1 = EncodeDGI("01", Convert.ToInt32(timeout).ToString("X2"));
-			String cmdDate2 = EncodeDGI("02", Pan);
-			String cmdDate3 = EncodeDGI("03", pinLenHexStr);
-			String cmdDate4 = EncodeDGI("04", pwdConfigHex);
-			String cmdDate5 = EncodeDGI("05", displayCardNumberOption ? "01" : "00");
-			String cmdDate6 = EncodeDGI("06", addZeroForNum(keyIndex.ToString("X"), 2, 0));
-			String cmdDate9 = EncodeDGI("09", iv);
-			String cmdDate8 = EncodeDGI("08", mode);
+			String cmdData1 = EncodeDGI("01", Convert.ToInt32(timeout).ToString("X2"));
+			String cmdData2 = EncodeDGI("02", Pan);
+			String cmdData3 = EncodeDGI("03", pinLenHexStr);
+			String cmdData4 = EncodeDGI("04", pwdConfigHex);
+			String cmdData5 = EncodeDGI("05", displayCardNumberOption ? "01" : "00");
+			String cmdData6 = EncodeDGI("06", addZeroForNum(keyIndex.ToString("X"), 2, 0));
+			String cmdData9 = EncodeDGI("09", iv);
+			String cmdData8 = EncodeDGI("08", mode);
 			// Tag 09 (IV) is placed before tag 08 (mode) in the payload.
-			String cmdDate = cmdDate1 + cmdDate2 + cmdDate3 + cmdDate4 + cmdDate5 + cmdDate6 + cmdDate9 + cmdDate8;
-			String cmdp = formatCmdPackage(afGetPacket(cmdCode, cmdDate));
+			String cmdData = cmdData1 + cmdData2 + cmdData3 + cmdData4 + cmdData5 + cmdData6 + cmdData9 + cmdData8;
+			String cmdp = formatCmdPackage(afGetPacket(cmdCode, cmdData));
 			String transMitHex = JsonConvert.SerializeObject(TransmitData(HexStringToByteArray(cmdp)));
 			Response rsp = JsonConvert.DeserializeObject<Response>(transMitHex);
 			Dictionary<string, string> returnMap = new Dictionary<string, string>();
@@ -2527,7 +2527,7 @@ namespace JALRITIX
 
 
 		//ASCII码转16进制字符串
-		private static string Sthc(string str)
+		private static string stringToHex(string str)
 		{
 			// 如果字符串为空，返回空字符串
 			if (string.IsNullOrEmpty(str))
@@ -2554,7 +2554,7 @@ namespace JALRITIX
 		public String afSetDeviceBluetoothName(String devBluetoothName)
 		{
 			String cmdCode = "F102";
-			String cmdData = EncodeDGI("01", Sthc(devBluetoothName));
+			String cmdData = EncodeDGI("01", stringToHex(devBluetoothName));
 			String cmdp = formatCmdPackage(afGetPacket(cmdCode, cmdData));
 			return JsonConvert.SerializeObject(TransmitData(HexStringToByteArray(cmdp)));
 		}
@@ -2564,7 +2564,7 @@ namespace JALRITIX
 		public String afSetDeviceTitleName(String devTitleName)
 		{
 			String cmdCode = "F103";
-			String cmdData = EncodeDGI("01", Sthc(devTitleName));
+			String cmdData = EncodeDGI("01", stringToHex(devTitleName));
 			String cmdp = formatCmdPackage(afGetPacket(cmdCode, cmdData));
 			return JsonConvert.SerializeObject(TransmitData(HexStringToByteArray(cmdp)));
 		}
@@ -2573,7 +2573,7 @@ namespace JALRITIX
 		public String afSetDeviceKsn(String ksn)
 		{
 			String cmdCode = "F104";
-			String cmdData = EncodeDGI("01", Sthc(ksn));
+			String cmdData = EncodeDGI("01", stringToHex(ksn));
 			String cmdp = formatCmdPackage(afGetPacket(cmdCode, cmdData));
 			return JsonConvert.SerializeObject(TransmitData(HexStringToByteArray(cmdp)));
 		}
@@ -2665,11 +2665,11 @@ namespace JALRITIX
 			int cmdLen = afCmd.Length / 2;
 			string strRet = "{\"errCode\":3030,\"responseCode\":1000}";
 
-			int PARAMS_LENTH = 255;
+			int PARAMS_LENGTH = 255;
 
 			// 如果是整百
-			int zhengbai = cmdLen / PARAMS_LENTH;
-			int shengyu = cmdLen % PARAMS_LENTH;
+			int zhengbai = cmdLen / PARAMS_LENGTH;
+			int shengyu = cmdLen % PARAMS_LENGTH;
 			int i = 1;
 			if (zhengbai > 0)
 			{
@@ -2677,8 +2677,8 @@ namespace JALRITIX
 				for (int p = 0; p < zhengbai; p++)
 				{
 					// 8088FFFF1FFF800C48fC些数据
-					string allDate = String.Format("8088FF{0:X2}{1:X2}{2}", i, PARAMS_LENTH, afCmd.Substring(p * PARAMS_LENTH * 2, PARAMS_LENTH * 2));
-					strRet = JsonConvert.SerializeObject(TransmitData(HexStringToByteArray(allDate)));
+					string allData = String.Format("8088FF{0:X2}{1:X2}{2}", i, PARAMS_LENGTH, afCmd.Substring(p * PARAMS_LENGTH * 2, PARAMS_LENGTH * 2));
+					strRet = JsonConvert.SerializeObject(TransmitData(HexStringToByteArray(allData)));
 					i++;
 					// Success means the exact serialized text of errCode 3030 with responseCode
 					// 1000. Any other reply stops sending and is returned.
@@ -2694,16 +2694,16 @@ namespace JALRITIX
 				if (zhengbai > 0)
 				{
 					// 8088FFFF1FFF800C48fC些数据
-					string allDate = String.Format("8088FF{0:X2}{1:X2}{2}", i, shengyu, afCmd.Substring(afCmd.Length - shengyu * 2));
+					string allData = String.Format("8088FF{0:X2}{1:X2}{2}", i, shengyu, afCmd.Substring(afCmd.Length - shengyu * 2));
 
-					strRet = JsonConvert.SerializeObject(TransmitData(HexStringToByteArray(allDate)));
+					strRet = JsonConvert.SerializeObject(TransmitData(HexStringToByteArray(allData)));
 				}
 				else
 				{
 					// 8088FFFF1FFF800C48fC些数据
-					string allDate = String.Format("8088FFFF{0:X2}{1}", shengyu, afCmd.Substring(afCmd.Length - shengyu * 2));
+					string allData = String.Format("8088FFFF{0:X2}{1}", shengyu, afCmd.Substring(afCmd.Length - shengyu * 2));
 
-					strRet = JsonConvert.SerializeObject(TransmitData(HexStringToByteArray(allDate)));
+					strRet = JsonConvert.SerializeObject(TransmitData(HexStringToByteArray(allData)));
 				}
 			}
 			return strRet;
@@ -2791,7 +2791,7 @@ namespace JALRITIX
 			List<string> spis = new List<string>();
 			for (int i = 0; i < aidList.Count; i++)
 			{
-				Dictionary<string, string> tlvm = tTlmp(aidList[i].Substring(2));
+				Dictionary<string, string> tlvm = tlvArrToMap(aidList[i].Substring(2));
 				if (tlvm == null)
 				{
 					responseBodyHash["errCode"] = "2007";
@@ -2806,7 +2806,7 @@ namespace JALRITIX
 			for (int i = 0; i < aidList.Count; i++)
 			{
 				String d = aidList[i];
-				Dictionary<string, string> mtlv = tTlmp(d.Substring(2));
+				Dictionary<string, string> mtlv = tlvArrToMap(d.Substring(2));
 				if (mtlv != null)
 				{
 					foreach (KeyValuePair<string, string> entry in mtlv)
@@ -2849,7 +2849,7 @@ namespace JALRITIX
 			{
 				// CA entries skip their first 4 chars instead of 2. Otherwise the checks are the
 				// same as for AIDs.
-				Dictionary<string, string> tlvm = tTlmp(caDataList[i].Substring(4));
+				Dictionary<string, string> tlvm = tlvArrToMap(caDataList[i].Substring(4));
 				if (tlvm == null)
 				{
 					responseBodyHash["errCode"] = "2007";
@@ -2864,7 +2864,7 @@ namespace JALRITIX
 			for (int i = 0; i < caDataList.Count; i++)
 			{
 				String d = caDataList[i];
-				Dictionary<string, string> mtlv = tTlmp(d.Substring(4));
+				Dictionary<string, string> mtlv = tlvArrToMap(d.Substring(4));
 				if (mtlv != null)
 				{
 					foreach (KeyValuePair<string, string> entry in mtlv)
@@ -3056,9 +3056,9 @@ namespace JALRITIX
 			String tagData5 = EncodeDGI("05", mode);
 			String tagData6 = EncodeDGI("06", afPackageLenFormat(keyOffset, 2));
 			String cmdData = tagData1 + tagData2 + tagData3 + tagData4 + tagData5 + tagData6;
-			String transMitHex = formatCmdPackage(afGetPacket(cmdCode, cmdData));
-			String transMitHex2 = JsonConvert.SerializeObject(TransmitData(HexStringToByteArray(transMitHex)));
-			Response rsp = JsonConvert.DeserializeObject<Response>(transMitHex2);
+			String cmdp = formatCmdPackage(afGetPacket(cmdCode, cmdData));
+			String transMitHex = JsonConvert.SerializeObject(TransmitData(HexStringToByteArray(cmdp)));
+			Response rsp = JsonConvert.DeserializeObject<Response>(transMitHex);
 
 			if ((rsp.ErrCode).ToString() == "3030")
 			{
@@ -3075,7 +3075,7 @@ namespace JALRITIX
 			}
 			else
 			{
-				return transMitHex2;
+				return transMitHex;
 			}
 		}
 
