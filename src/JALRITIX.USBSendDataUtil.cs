@@ -528,7 +528,7 @@ namespace JALRITIX
 				Console.WriteLine("Not connected to a reader.");
 				responseBodyHash["errCode"] = 3036;
 				responseBodyHash["errMsg"] = "Not connected to a reader";
-                return JsonConvert.SerializeObject(responseBodyHash); ;
+                return JsonConvert.SerializeObject(responseBodyHash);
 			}
 
 			byte[] receiveBuffer = new byte[256];
@@ -540,7 +540,7 @@ namespace JALRITIX
 				Console.WriteLine(String.Format("Error transmitting data: {0}", result));
 				responseBodyHash["errCode"] = 3036;
 				responseBodyHash["errMsg"] = "Error transmitting data";
-				return JsonConvert.SerializeObject(responseBodyHash); ;
+				return JsonConvert.SerializeObject(responseBodyHash);
 			}
 
 			return (BitConverter.ToString(receiveBuffer).Replace("-", "").ToLower());
@@ -714,10 +714,10 @@ namespace JALRITIX
 			string transmitDataInfo = JsonConvert.SerializeObject(TransmitData(HexStringToByteArray(cmdp)));
 			Response rsp = JsonConvert.DeserializeObject<Response>(transmitDataInfo);
 			Dictionary<string, string> responseBodyHash = new Dictionary<string, string>();
-			if ((rsp.ErrCode).ToString() == "3030")
+			if (rsp.ErrCode == "3030")
 			{
 				List<TLVObject> tagMapData = TLVParser.ParseTLV(rsp.Data);
-				responseBodyHash["errCode"] = rsp.ErrCode.ToString();
+				responseBodyHash["errCode"] = rsp.ErrCode;
 				foreach (TLVObject ux in tagMapData)
 				{
 					if (ux.Tag == "01")
@@ -856,10 +856,10 @@ namespace JALRITIX
 
 			String authResponse = "";
 
-			if ((rsp.ErrCode).ToString() == "3030")
+			if (rsp.ErrCode == "3030")
 			{
 				List<TLVObject> tagMapData = TLVParser.ParseTLV(rsp.Data);
-				responseBodyHash2["errCode"] = rsp.ErrCode.ToString();
+				responseBodyHash2["errCode"] = rsp.ErrCode;
 				foreach (TLVObject ux in tagMapData)
 				{
 					// Tag 02 must come before tag 01 in the reply for authResponse to be filled in
@@ -882,20 +882,20 @@ namespace JALRITIX
 							{
 								if ((tci.Val).Equals("01"))
 								{
-									responseBodyHash2["trans_result"] = 1.ToString();
+									responseBodyHash2["trans_result"] = "1";
 									responseBodyHash2["result"] = "true";
 									responseBodyHash2["errMsg"] = "Allow transaction";
 									responseBodyHash2["authResponse"] = authResponse;
 								}
 								else if ((tci.Val).Equals("00"))
 								{
-									responseBodyHash2["trans_result"] = 0.ToString();
+									responseBodyHash2["trans_result"] = "0";
 									responseBodyHash2["result"] = "false";
 									responseBodyHash2["errMsg"] = "Data response exception";
 								}
 								else if ((tci.Val).Equals("02"))
 								{
-									responseBodyHash2["trans_result"] = 2.ToString();
+									responseBodyHash2["trans_result"] = "2";
 									responseBodyHash2["result"] = "false";
 									responseBodyHash2["errMsg"] = "Rejection of the transaction";
 									responseBodyHash2["authResponse"] = authResponse;
@@ -913,7 +913,7 @@ namespace JALRITIX
 								}
 								else
 								{
-									responseBodyHash2["trans_result"] = 3.ToString();
+									responseBodyHash2["trans_result"] = "3";
 									responseBodyHash2["result"] = "false";
 									responseBodyHash2["errMsg"] = "Transaction exception";
 								}
@@ -1077,7 +1077,7 @@ namespace JALRITIX
 			// After stripping, the time reads "yyyyMMdd HHmmss". s1 takes 7 chars from position 2,
 			// i.e. "yyMMdd" plus the space. s2 runs from the space to the end. EncodeDGI removes
 			// the spaces, leaving 6 digits in each of 9A and 9F21.
-			strCrdT = strCrdT.Replace($"-", "").Replace($":", "");
+			strCrdT = strCrdT.Replace("-", "").Replace(":", "");
 			int l = strCrdT.Length;
 			int il = strCrdT.IndexOf(" ");
 			String s1 = strCrdT.Substring(2, 7);
@@ -1155,7 +1155,7 @@ namespace JALRITIX
 
 			String cmdData3 = EncodeDGI("03", mFormatAmount);
 			cashAmount = EncodeDGI("9F02", mFormatAmount);
-			String cmdData4 = Cudti().Replace($"-", "").Replace($":", "").Substring(2, 7);
+			String cmdData4 = Cudti().Replace("-", "").Replace(":", "").Substring(2, 7);
 			String cmdData5 = EncodeDGI("04", cmdData4);
 			String cmdData6 = EncodeDGI("05", "00"); //交易类型
 			// currentTransType, mFormatAmount and currentCardType are kept so afGetPinBlock can
@@ -1195,7 +1195,7 @@ namespace JALRITIX
 			int pinType = 0;
 			int retriesNumber = 0;
 			
-			if ((rsp.ErrCode).ToString() == "3030")
+			if (rsp.ErrCode == "3030")
 			{
 				List<TLVObject> tagMapData = TLVParser.ParseTLV(rsp.Data);
 				responseBodyHash2["errCode"] = rsp.ErrCode;
@@ -1210,7 +1210,7 @@ namespace JALRITIX
 						currentCardType = int.Parse(cardType);
 						// Must run before afGetPinBlock, which refuses to run while transParamData
 						// is null.
-						afTransParam(cardType.ToString(), transType.ToString(), mFormatAmount);
+						afTransParam(cardType, transType.ToString(), mFormatAmount);
 						
 						int cardTypeInt = int.Parse(cardType);
 						switch (cardTypeInt)
@@ -1314,7 +1314,7 @@ namespace JALRITIX
 			Response rsp = JsonConvert.DeserializeObject<Response>(transMitHex);
 			Dictionary<string, string> responseBodyHash2 = new Dictionary<string, string>();
 
-			if ((rsp.ErrCode).ToString() == "3030") 
+			if (rsp.ErrCode == "3030") 
 			{
 				List<TLVObject> tagMapData = ParseTLV(rsp.Data);
 				foreach (TLVObject ux in tagMapData)
@@ -1336,11 +1336,11 @@ namespace JALRITIX
 						{
 							if ("00" == ux.Val)
 							{
-								responseBodyHash2["needInsertIcc"] = 0.ToString();
+								responseBodyHash2["needInsertIcc"] = "0";
 							}
 							else if ("01" == ux.Val)
 							{
-								responseBodyHash2["needInsertIcc"] = 1.ToString();
+								responseBodyHash2["needInsertIcc"] = "1";
 							}
 						}
 					}
@@ -1464,7 +1464,7 @@ namespace JALRITIX
 		{
 
 			String cmdCode = "1C05";
-			String string_time = Cudti().Replace($"-", "").Replace($":", "");
+			String string_time = Cudti().Replace("-", "").Replace(":", "");
 			int iSplit = string_time.IndexOf(" ");
 			String string_time_first = string_time.Substring(2, 7);
 			// Takes 7 chars from the space, i.e. " HHmmss". EncodeDGI drops the space.
@@ -1618,7 +1618,7 @@ namespace JALRITIX
 
 			Dictionary<string, string> errMap = new Dictionary<string, string>();
 			errMap["errCode"] = rsp.ErrCode;
-			if ((rsp.ErrCode).ToString() == "3030"){
+			if (rsp.ErrCode == "3030"){
 				List<TLVObject> tagMapData = ParseTLV(rsp.Data);
 				foreach (TLVObject ux in tagMapData)
 				{
@@ -1833,7 +1833,7 @@ namespace JALRITIX
 		{
 
 			String cmdCode = "1C08";
-			String string_time = Cudti().Replace($"-", "").Replace($":", "");
+			String string_time = Cudti().Replace("-", "").Replace(":", "");
 			int iSplit = string_time.IndexOf(" ");
 			String string_time_first = string_time.Substring(2, 7);
 			String time_ = string_time.Substring(iSplit, 7);
@@ -1984,7 +1984,7 @@ namespace JALRITIX
 
 			Dictionary<string, string> errMap = new Dictionary<string, string>();
 			errMap["errCode"] = rsp.ErrCode;
-			if ((rsp.ErrCode).ToString() == "3030")
+			if (rsp.ErrCode == "3030")
 			{
 				List<TLVObject> tagMapData = ParseTLV(rsp.Data);
 
@@ -2361,12 +2361,12 @@ namespace JALRITIX
 
 			// Card type "01" sends 01 and anything else 00. Only trade type 2 sends the stored
 			// amount, others send zeros.
-			string cardTypeTag_1 = transParam.cardType == "01" ? $"01" : $"00";
+			string cardTypeTag_1 = transParam.cardType == "01" ? "01" : "00";
 			string tradeTypeTag_2 = transParam.tradeType == "2" ? "00" : "01";
 			string moneyTag_9F02_03 = transParam.tradeType == "2" ? transParam.money : "000000000000";
 
 			string timeoutTag_01 = "01";
-			String timeoutTagData1 = EncodeDGI(timeoutTag_01, Convert.ToInt32(timeout).ToString("X2"));
+			String timeoutTagData1 = EncodeDGI(timeoutTag_01, timeout.ToString("X2"));
 			String cardTypeTag_02 = EncodeDGI("02", cardTypeTag_1);
 			String tradeTypeTag_03 = EncodeDGI("03", tradeTypeTag_2);
 			String moneyTag_04 = EncodeDGI("04", moneyTag_9F02_03);
@@ -2392,7 +2392,7 @@ namespace JALRITIX
 			String transMitHex = JsonConvert.SerializeObject(TransmitData(HexStringToByteArray(cmdp)));
 			Response rsp = JsonConvert.DeserializeObject<Response>(transMitHex);
 			Dictionary<string, string> returnMap = new Dictionary<string, string>() { };
-			if ((rsp.ErrCode).ToString() == "3030")
+			if (rsp.ErrCode == "3030")
 			{
 
 				List<TLVObject> tagMapData = TLVParser.ParseTLV(rsp.Data);
@@ -2443,8 +2443,8 @@ namespace JALRITIX
 
 			String pwdConfigHex = string.Join("", configArray).ToUpper();
 			String cmdCode = "D206";
-			String cmdData1 = EncodeDGI("01", Convert.ToInt32(timeout).ToString("X2"));
-			String cmdData2 = EncodeDGI("02", Convert.ToInt32(pintype).ToString("X2"));
+			String cmdData1 = EncodeDGI("01", timeout.ToString("X2"));
+			String cmdData2 = EncodeDGI("02", pintype.ToString("X2"));
 			String cmdData3 = EncodeDGI("03", pwdConfigHex);
 			String cmdData4 = EncodeDGI("04", addZeroForNum(keyIndex.ToString("X"), 2, 0));
 			String cmdData5 = EncodeDGI("05", iv);
@@ -2455,7 +2455,7 @@ namespace JALRITIX
 			Response rsp = JsonConvert.DeserializeObject<Response>(transMitHex);
 			Dictionary<string, string> returnMap = new Dictionary<string, string>();
 
-			if ((rsp.ErrCode).ToString() == "3030")
+			if (rsp.ErrCode == "3030")
 			{
 				List<TLVObject> tagMapData = TLVParser.ParseTLV(rsp.Data);
 				foreach (TLVObject ux in tagMapData)
@@ -2490,7 +2490,7 @@ namespace JALRITIX
 			}
 			String pwdConfigHex = string.Join("", configArray).ToUpper();
 			String cmdCode = "1E29";
-			String cmdData1 = EncodeDGI("01", Convert.ToInt32(timeout).ToString("X2"));
+			String cmdData1 = EncodeDGI("01", timeout.ToString("X2"));
 			String cmdData2 = EncodeDGI("02", Pan);
 			String cmdData3 = EncodeDGI("03", pinLenHexStr);
 			String cmdData4 = EncodeDGI("04", pwdConfigHex);
@@ -2505,7 +2505,7 @@ namespace JALRITIX
 			Response rsp = JsonConvert.DeserializeObject<Response>(transMitHex);
 			Dictionary<string, string> returnMap = new Dictionary<string, string>();
 
-			if ((rsp.ErrCode).ToString() == "3030")
+			if (rsp.ErrCode == "3030")
 			{
 				List<TLVObject> tagMapData = TLVParser.ParseTLV(rsp.Data);
 				foreach (TLVObject ux in tagMapData)
@@ -2589,10 +2589,10 @@ namespace JALRITIX
 			string transmitDataInfo = JsonConvert.SerializeObject(TransmitData(HexStringToByteArray(cmdp)));
 			Response rsp = JsonConvert.DeserializeObject<Response>(transmitDataInfo);
 			Dictionary<string, string> responseBodyHash = new Dictionary<string, string>();
-			if ((rsp.ErrCode).ToString() == "3030")
+			if (rsp.ErrCode == "3030")
 			{
 				List<TLVObject> tagMapData = TLVParser.ParseTLV(rsp.Data);
-				responseBodyHash["errCode"] = rsp.ErrCode.ToString();
+				responseBodyHash["errCode"] = rsp.ErrCode;
 				foreach (TLVObject ux in tagMapData)
 				{
 					if (ux.Tag == "04")
@@ -2956,10 +2956,10 @@ namespace JALRITIX
 
 			String transMitHex = JsonConvert.SerializeObject(TransmitData(HexStringToByteArray(data)));
 			Response rsp = JsonConvert.DeserializeObject<Response>(transMitHex);
-			if ((rsp.ErrCode).ToString() == "3030")
+			if (rsp.ErrCode == "3030")
 			{
 				List<TLVObject> tagMapData = TLVParser.ParseTLV(rsp.Data);
-				responseBodyHash["errCode"] = rsp.ErrCode.ToString();
+				responseBodyHash["errCode"] = rsp.ErrCode;
 				foreach (TLVObject ux in tagMapData)
 				{
 					if (ux.Tag == "01")
@@ -2993,10 +2993,10 @@ namespace JALRITIX
 			String transMitHex = JsonConvert.SerializeObject(TransmitData(HexStringToByteArray(data)));
 			Response rsp = JsonConvert.DeserializeObject<Response>(transMitHex);
 
-			if ((rsp.ErrCode).ToString() == "3030")
+			if (rsp.ErrCode == "3030")
 			{
 				List<TLVObject> tagMapData = TLVParser.ParseTLV(rsp.Data);
-				responseBodyHash["errCode"] = rsp.ErrCode.ToString();
+				responseBodyHash["errCode"] = rsp.ErrCode;
 				foreach (TLVObject ux in tagMapData)
 				{
 					if (ux.Tag == "01")
@@ -3060,10 +3060,10 @@ namespace JALRITIX
 			String transMitHex = JsonConvert.SerializeObject(TransmitData(HexStringToByteArray(cmdp)));
 			Response rsp = JsonConvert.DeserializeObject<Response>(transMitHex);
 
-			if ((rsp.ErrCode).ToString() == "3030")
+			if (rsp.ErrCode == "3030")
 			{
 				List<TLVObject> tagMapData = TLVParser.ParseTLV(rsp.Data);
-				responseBodyHash["errCode"] = rsp.ErrCode.ToString();
+				responseBodyHash["errCode"] = rsp.ErrCode;
 				foreach (TLVObject ux in tagMapData)
 				{
 					if (ux.Tag == "01")
@@ -3098,10 +3098,10 @@ namespace JALRITIX
 			String transMitHex = JsonConvert.SerializeObject(TransmitData(HexStringToByteArray(data)));
 			Response rsp = JsonConvert.DeserializeObject<Response>(transMitHex);
 
-			if ((rsp.ErrCode).ToString() == "3030")
+			if (rsp.ErrCode == "3030")
 			{
 				List<TLVObject> tagMapData = TLVParser.ParseTLV(rsp.Data);
-				responseBodyHash["errCode"] = rsp.ErrCode.ToString();
+				responseBodyHash["errCode"] = rsp.ErrCode;
 				foreach (TLVObject ux in tagMapData)
 				{
 					if (ux.Tag == "01")
