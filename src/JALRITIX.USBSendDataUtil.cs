@@ -209,10 +209,6 @@ namespace JALRITIX
 
 			String header = "4146";//4146
 			String AFCmdCode = "2F";
-			// cmdDataLen and cmdDataLenFormat do not reach the packet. The length field below is
-			// computed from cmdMiddle.
-			int cmdDataLen = cmdData.Length;
-			String cmdDataLenFormat = cmdDataLen.ToString();
 							  //GeneratingRandomNumbers
 			string serialNumber = GenerateRandomHexNumber(2);
 			if (serialNumber.Length < 2)
@@ -223,7 +219,7 @@ namespace JALRITIX
 			//确保序列号为2位
 
 			String cmdMiddle = AFCmdCode + strCmd + serialNumber + cmdData;
-			//Longth of packet to be length-format and spell and I stop
+			// cmdMiddle's length in bytes, as 4 decimal digits, goes ahead of it
 			String cmd1 = afPackageLenFormat(cmdMiddle.Length / 2, 4) + cmdMiddle;
 			//LRC
 			string lrc = RequestDataCRCValidation(cmd1);
@@ -277,8 +273,7 @@ namespace JALRITIX
 			{
 				lrc ^= b;
 			}
-			string hexString = lrc.ToString("X2");
-			return hexString.ToUpper();
+			return lrc.ToString("X2");
 		}
 
 		/// <summary>
@@ -1043,8 +1038,7 @@ namespace JALRITIX
 			}
 			else if (cardReaderTypeArr.Length >= 2)
 			{
-				String str = String.Join(",", new String[] { cardReaderTypeArr });
-				String value = str.Replace(",", "");
+				String value = cardReaderTypeArr.Replace(",", "");
 				if ("14" == value || "41" == value)
 				{
 					cardReaderTypeArr_Copy = 0x05;
@@ -1212,8 +1206,7 @@ namespace JALRITIX
 						// is null.
 						afTransParam(cardType, transType.ToString(), mFormatAmount);
 						
-						int cardTypeInt = int.Parse(cardType);
-						switch (cardTypeInt)
+						switch (currentCardType)
 						{
 							case 0x01: // 磁条卡
 								responseBodyHash2["needPinResult"] = "false";
@@ -1427,8 +1420,7 @@ namespace JALRITIX
 		public Dictionary<string,string> ConvertListToDict(List<TLVObject> tlvObjects)
 		{
 			// ToDictionary throws ArgumentException if the same tag appears twice.
-			Dictionary<string,string> tlvDict = tlvObjects.ToDictionary(t=>t.Tag, v=>v.Val);
-			return tlvDict;
+			return tlvObjects.ToDictionary(t=>t.Tag, v=>v.Val);
 		}
 
 		/// <summary>
@@ -1813,8 +1805,6 @@ namespace JALRITIX
 				// back from its own lookup.
 				returnMap["55"]	= clientInfo;
 				returnMap["5F24"] = sTag5F24;
-				String aid = GetValue(returnMap, "9F06");
-				errMap["aid"] = aid;
 				return dealPBOCTransTLV(returnMap);
 			}
 			else
@@ -2174,8 +2164,6 @@ namespace JALRITIX
 				}
 				returnMap["55"] = clientInfo;
 				returnMap["5F24"] = sTag5F24;
-				String aid = GetValue(returnMap, "9F06");
-				errMap["aid"] = aid;
 				return dealPBOCTransTLV(returnMap);
 			}
 			else
@@ -2312,7 +2300,6 @@ namespace JALRITIX
 		{
 			Console.WriteLine("*****\t【afTransParam】\t*****");
 			Dictionary<string, string> msg = new Dictionary<string, string>();
-			msg.Clear();
 			msg.Add("cardType", m_cardType);
 			msg.Add("tradeType", m_tradeType);
 			msg.Add("money", m_money);
@@ -2333,13 +2320,7 @@ namespace JALRITIX
 
 			TransParam transParam = JsonConvert.DeserializeObject<TransParam>(transParamData.ToString());
 			errMap.Clear();
-			if (transParam != null)
-			{
-				String cardTypeTag = transParam.cardType;
-				String tradeTypeTag = transParam.tradeType;
-				String moneyTag = transParam.money;
-			}
-			else
+			if (transParam == null)
 			{
 				errMap["errCode"] = "2007";
 				errMap["errMsg"] = "Please swipe your card first";
@@ -2365,8 +2346,7 @@ namespace JALRITIX
 			string tradeTypeTag_2 = transParam.tradeType == "2" ? "00" : "01";
 			string moneyTag_9F02_03 = transParam.tradeType == "2" ? transParam.money : "000000000000";
 
-			string timeoutTag_01 = "01";
-			String timeoutTagData1 = EncodeDGI(timeoutTag_01, timeout.ToString("X2"));
+			String timeoutTagData1 = EncodeDGI("01", timeout.ToString("X2"));
 			String cardTypeTag_02 = EncodeDGI("02", cardTypeTag_1);
 			String tradeTypeTag_03 = EncodeDGI("03", tradeTypeTag_2);
 			String moneyTag_04 = EncodeDGI("04", moneyTag_9F02_03);
@@ -2408,8 +2388,7 @@ namespace JALRITIX
 				// After the PIN block arrives, a chip card that needed a PIN continues with 1C05,
 				// a contactless card with 1C08, and the card result goes into cardinfo. Other card
 				// types stop here.
-				int icerr = currentCardType;
-				switch (icerr)
+				switch (currentCardType)
 				{
 					case 0x02: //接触式IC卡
 						if (needPinResult)
@@ -2480,7 +2459,6 @@ namespace JALRITIX
 			String Pan, int keyIndex, string iv, string mode)
 		{
 			Dictionary<string, string> responseBodyHash = new Dictionary<string, string>(){	};
-			responseBodyHash.Clear();
 
 			String pinLenHexStr = addZeroForNum(enterPwdConfiguration[0].ToString("X"), 2, 0);
 			List<String> configArray = new List<String> { };
@@ -2503,7 +2481,6 @@ namespace JALRITIX
 			String cmdp = formatCmdPackage(afGetPacket(cmdCode, cmdData));
 			String transMitHex = JsonConvert.SerializeObject(TransmitData(HexStringToByteArray(cmdp)));
 			Response rsp = JsonConvert.DeserializeObject<Response>(transMitHex);
-			Dictionary<string, string> returnMap = new Dictionary<string, string>();
 
 			if (rsp.ErrCode == "3030")
 			{
