@@ -2354,7 +2354,7 @@ namespace JALRITIX
 			String pwdConfigHex_06 = EncodeDGI("06", pwdConfigHex);
 			String isD_Number_07 = EncodeDGI("07", (displayCardNumberOption) ? "01" : "00");
 			String key_Index_08 = EncodeDGI("08", addZeroForNum(keyIndex.ToString("X"), 2, 0));
-			String key_Value_09 = EncodeDGI("09", iv);
+			String iv_09 = EncodeDGI("09", iv);
 			String key_mode_10 = EncodeDGI("0a", mode);
 			String cmdData =
 				timeoutTagData1 +
@@ -2365,7 +2365,7 @@ namespace JALRITIX
 				pwdConfigHex_06 +
 				isD_Number_07 +
 				key_Index_08 +
-				key_Value_09 +
+				iv_09 +
 				key_mode_10;
 
 			String cmdp = formatCmdPackage(afGetPacket(cmdCode, cmdData));
